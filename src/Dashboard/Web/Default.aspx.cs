@@ -4,7 +4,6 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using SelraNia.Common.Logging;
-using SelraNia.Server;
 using SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Common.Resources;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
@@ -14,7 +13,6 @@ using WebModal = SelraNia.Server.Data.Dashboard.WebModal.Modal;
 using SelraNia.Server.JsExitPoints;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Shared.Web.Common.Entities.Base;
 using ComponentPro.Saml;
 using ComponentPro.Saml2;
 

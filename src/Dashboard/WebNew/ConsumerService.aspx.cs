@@ -1,6 +1,4 @@
 using SelraNia.Common.Logging;
-using SelraNia.Common.Types;
-using SelraNia.Common.Utilities;
 using SelraNia.Dashboard.Logic.SignalR;
 using SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
@@ -84,7 +82,7 @@ namespace SelraNia.Dashboard.WebNew
                     if (string.IsNullOrEmpty(encryptCertificatePath))
                     {
                         Log.ServerLog.Error("No location for the certificate");
-                        string redirectString = "UnAuthenticate.aspx";
+                        string redirectString = "UnAuthenticated.htm";
                         HttpContext.Current.Response.Redirect(redirectString, false);
 
                         return;

@@ -1,7 +1,5 @@
 using SelraNia.Common.Logging;
-using SelraNia.Server.Data.Dashboard.TimerElapsed;
 using SelraNia.Server.Utilities;
-using SelraNia.Server.Utilities.Timers;
 using SelraNia.Shared.Web.Common.Entities;
 using System;
 using System.Security;
@@ -17,6 +15,7 @@ namespace SelraNia.Dashboard.WebNew
         protected void Application_Start(object sender, EventArgs e)
         {
             SelraNia.Common.Config.GlobalSettings.IsDashboard = true;
+            RegisterRoutes();
         }
 
         private static void RegisterRoutes()

@@ -1,4 +1,3 @@
-using SelraNia.Server;
 using SelraNia.Server.AdminConsole.AdminModal;
 using SelraNia.Server.Common.Resources;
 using SelraNia.Server.Data.Dashboard.BusinessLogic;
@@ -6,7 +5,6 @@ using SelraNia.Server.Data.Dashboard.DashboardModal;
 using SelraNia.Server.Data.Dashboard.SettingsModal;
 using SelraNia.Server.Utilities;
 using SelraNia.Shared.Web.Common.Entities;
-using SelraNia.Shared.Web.Common.Entities.Base;
 using SelraNia.Common.Logging;
 using System;
 
