@@ -15,8 +15,7 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
         /// </summary>
         public static void SavePrincipalToCookie(User user, PrincipalItem principal)
         {
-            FormsAuthenticationTicket ticket = new FormsAuthenticationTicket(1, user.Username, DateTime.Now,
-                DateTime.Now.Add(FormsAuthentication.Timeout), false, principal.PrincipalID.ToString());
+            FormsAuthenticationTicket ticket = new FormsAuthenticationTicket(1, user.Username, DateTime.Now, TicketExpiry(), false, principal.PrincipalID.ToString());
             HttpContext.Current.Response.Cookies.Add(new HttpCookie(FormsAuthentication.FormsCookieName, FormsAuthentication.Encrypt(ticket)) { HttpOnly = true });
         }
 
@@ -25,7 +24,7 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
         /// </summary>
         public static void SaveToPrincipalDic(PrincipalItem principal)
         {
-            principal.Expiry = DateTime.Now.Add(FormsAuthentication.Timeout);
+            principal.Expiry = TicketExpiry();
             EntityBaseCache<EntityBase>.Set(principal.PrincipalID.ToString(), principal);
         }
 
@@ -65,6 +64,12 @@ namespace SelraNia.Server.Data.Dashboard.BusinessLogic
         public static string GetSystemLang()
         {
             return SettingsModal.Modal.GetServerSettings("SystemLang", "en");
+        }
+
+        private static DateTime TicketExpiry()
+        {
+            FormsAuthentication.Initialize();
+            return DateTime.Now.Add(FormsAuthentication.Timeout);
         }
 
         internal static PrincipalItem ToPrincipalItem(SelraNia.Shared.Web.Common.Entities.Admin.User user)

@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using System.Xml.Linq;
+using SelraNia.Server.Common.Resources;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SelraNia.Tests
+{
+    /// <summary>
+    /// Tests through the started Dashboard site (the test script starts it on $PORT).
+    /// </summary>
+    public class SiteTests
+    {
+        private static readonly string SiteDir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../site/Dashboard"));
+        private static readonly string CertificatePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "saml.pfx");
+        private static readonly string SiteUrl = "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("PORT") ?? "8080");
+        private static readonly HttpClient Client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
+
+        private static HttpResponseMessage Get(string path, string cookie = null)
+        {
+            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, SiteUrl + path);
+            if (cookie != null)
+            {
+                request.Headers.Add("Cookie", cookie);
+            }
+            return Client.SendAsync(request).Result;
+        }
+
+        private static string Body(HttpResponseMessage response)
+        {
+            return response.Content.ReadAsStringAsync().Result;
+        }
+
+        private static HttpResponseMessage SignIn(string samlResponse)
+        {
+            return Client.PostAsync(SiteUrl + "/ConsumerService.aspx", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                { "SAMLResponse", samlResponse }, { "RelayState", "/Dispatcher/_default.aspx" }
+            })).Result;
+        }
+
+        private static string AuthCookie(HttpResponseMessage response)
+        {
+            IEnumerable<string> cookies;
+            return response.Headers.TryGetValues("Set-Cookie", out cookies) ? cookies.Where(c => !c.StartsWith("ASP.NET_SessionId=")).Select(c => c.Split(';')[0]).FirstOrDefault() : null;
+        }
+
+        private static XElement StoredUser(string email)
+        {
+            string usersFile = Path.Combine(SiteDir, "App_Data", "Users.xml");
+            return !File.Exists(usersFile) ? null : XDocument.Load(usersFile).Root.Elements("User").SingleOrDefault(u => (string)u.Element("UserName") == email);
+        }
+
+        /// <summary>
+        /// Gives the site its server settings as a deployment does, in ServerSettings.config, and restarts it.
+        /// </summary>
+        private static void SetServerSettings(bool withCertificate)
+        {
+            XElement settings = new XElement("appSettings",
+                new XElement("add", new XAttribute("key", "samlMemberOfAttributeName"), new XAttribute("value", "memberOf")),
+                new XElement("add", new XAttribute("key", "samlMemberOfConversion"), new XAttribute("value",
+                    "[Viewers,SecurityViewer][Analysts,SecurityAnalyst][Assets,AssetsAnalyst][Admins,Admin][Config,SelraNiaConfiguration][Guards,SystemGuard][Explorers,SystemExplorer]")),
+                new XElement("add", new XAttribute("key", "SamlcertificatePassword"), new XAttribute("value", "test")));
+            if (withCertificate)
+            {
+                settings.Add(new XElement("add", new XAttribute("key", "SamlcertificateLocation"), new XAttribute("value", CertificatePath)));
+            }
+            settings.Save(Path.Combine(SiteDir, "ServerSettings.config"));
+            File.SetLastWriteTime(Path.Combine(SiteDir, "Web.config"), DateTime.Now);
+            Thread.Sleep(3000);
+        }
+
+        [Fact]
+        public void DashboardPage_ShowsTheLicenseRefusal()
+        {
+            Assert.Equal(Strings.LicenseNotValid, Body(Get("/")));
+        }
+
+        [Fact]
+        public void ExternalFormPage_ShowsTheLoadError()
+        {
+            Assert.Equal(Strings.ExternalFormErrorMsg_Load, Body(Get("/ExternalForms/Default.aspx?FormID=1")));
+        }
+
+        [Fact]
+        public void AnyPage_IsServedByTheDashboardPageThroughTheRoute()
+        {
+            Assert.Equal(Strings.LicenseNotValid, Body(Get("/AnyPage")));
+        }
+
+        [Fact]
+        public void Dispatcher_RedirectsToTheDashboardPage()
+        {
+            HttpResponseMessage response = Get("/Dispatcher/_default.aspx");
+            Assert.Equal(HttpStatusCode.Found, response.StatusCode);
+            string location = response.Headers.Location.OriginalString;
+            Assert.StartsWith("../?Selected={\"DelegateID\":-1,", location);
+            Assert.Equal(Strings.LicenseNotValid, Body(Get("/" + location.Substring(3))));
+        }
+
+        [Fact]
+        public void CachePage_Answers()
+        {
+            Assert.Equal(HttpStatusCode.OK, Get("/Cache.aspx").StatusCode);
+        }
+
+        [Fact]
+        public void SignIn_CreatesTheUserWithTheRoleOfItsGroupOnce_AndNegotiateGivesItsID()
+        {
+            SetServerSettings(true);
+            string email = "analyst." + Guid.NewGuid().ToString("N") + "@example.com";
+            HttpResponseMessage response = SignIn(Saml.Response(email, "Users,Analysts"));
+
+            Assert.Equal(HttpStatusCode.Found, response.StatusCode);
+            Assert.Equal("/Dispatcher/_default.aspx", response.Headers.Location.OriginalString);
+            XElement user = StoredUser(email);
+            Assert.Equal("SecurityAnalyst", (string)user.Element("Role"));
+            string cookie = AuthCookie(response);
+            Assert.NotNull(cookie);
+
+            Assert.Equal(HttpStatusCode.Found, SignIn(Saml.Response(email.ToUpperInvariant(), null)).StatusCode);
+            Assert.NotNull(StoredUser(email));
+
+            string negotiation = Body(Get("/signalr/negotiate", cookie));
+            Assert.Contains("\"ConnectionId\":\"", negotiation);
+            Assert.Contains("\"UserId\":\"" + (string)user.Element("PrincipalID") + "\"", negotiation);
+            Assert.Contains("\"UserId\":null", Body(Get("/signalr/negotiate")));
+        }
+    }
+}
