@@ -53,6 +53,22 @@ namespace SelraNia.Tests
             return response.Headers.TryGetValues("Set-Cookie", out cookies) ? cookies.Where(c => !c.StartsWith("ASP.NET_SessionId=")).Select(c => c.Split(';')[0]).FirstOrDefault() : null;
         }
 
+        private static readonly string LogFile = Path.Combine(SiteDir, "App_Data", "Server.log");
+
+        private static string LogAfter(long length)
+        {
+            using (FileStream stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                stream.Seek(length, SeekOrigin.Begin);
+                return new StreamReader(stream).ReadToEnd();
+            }
+        }
+
+        private static string NewEmail()
+        {
+            return "user." + Guid.NewGuid().ToString("N") + "@example.com";
+        }
+
         private static XElement StoredUser(string email)
         {
             string usersFile = Path.Combine(SiteDir, "App_Data", "Users.xml");
@@ -116,7 +132,7 @@ namespace SelraNia.Tests
         public void SignIn_CreatesTheUserWithTheRoleOfItsGroupOnce_AndNegotiateGivesItsID()
         {
             SetServerSettings(true);
-            string email = "analyst." + Guid.NewGuid().ToString("N") + "@example.com";
+            string email = NewEmail();
             HttpResponseMessage response = SignIn(Saml.Response(email, "Users,Analysts"));
 
             Assert.Equal(HttpStatusCode.Found, response.StatusCode);
@@ -133,6 +149,38 @@ namespace SelraNia.Tests
             Assert.Contains("\"ConnectionId\":\"", negotiation);
             Assert.Contains("\"UserId\":\"" + (string)user.Element("PrincipalID") + "\"", negotiation);
             Assert.Contains("\"UserId\":null", Body(Get("/signalr/negotiate")));
+        }
+    
+        [Fact]
+        public void SignIn_WithAnEncryptedAssertion_DecryptsItWithTheCertificateOfTheSettings()
+        {
+            X509Certificate2 certificate = new X509Certificate2(CertificatePath, "test");
+            string email = NewEmail();
+            SetServerSettings(false);
+            long logLength = new FileInfo(LogFile).Length;
+            Assert.Equal("/UnAuthenticated.htm", SignIn(Saml.Response(email, "Admins", true, certificate)).Headers.Location.OriginalString);
+            Assert.Contains("No location for the certificate", LogAfter(logLength));
+
+            SetServerSettings(true);
+            HttpResponseMessage response = SignIn(Saml.Response(email, "Admins", true, certificate));
+            Assert.Equal("/Dispatcher/_default.aspx", response.Headers.Location.OriginalString);
+            Assert.NotNull(AuthCookie(response));
+            Assert.Equal("Admin", (string)StoredUser(email).Element("Role"));
+        }
+
+        [Fact]
+        public void SignIn_RefusesAnUnknownAddressWithoutGroups_AndAResponseThatIsNotSuccess()
+        {
+            SetServerSettings(true);
+            string email = NewEmail();
+            Assert.Equal("/UnAuthenticated.htm", SignIn(Saml.Response(email, null)).Headers.Location.OriginalString);
+            Assert.Null(StoredUser(email));
+
+            long logLength = new FileInfo(LogFile).Length;
+            HttpResponseMessage response = SignIn(Saml.Response(email, "Admins", false));
+            Assert.Null(AuthCookie(response));
+            Assert.Null(StoredUser(email));
+            Assert.Contains("samlResponse.IsSuccess = false", LogAfter(logLength));
         }
     }
 }

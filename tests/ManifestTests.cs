@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Web;
+using SelraNia.AdminConsole.Web;
+using SelraNia.Server.Utilities;
+using Xunit;
+
+namespace SelraNia.Tests
+{
+    public class ManifestTests
+    {
+        private static readonly string SiteDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AdminConsoleSite") + Path.DirectorySeparatorChar;
+
+        static ManifestTests()
+        {
+            // The handler reads the site from the application's folder, which ASP.NET gives with a closing separator.
+            typeof(Manifest).GetField("PhysicalApplicationPath", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, SiteDir);
+        }
+
+        private static void Write(string path, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(SiteDir, path)));
+            File.WriteAllText(Path.Combine(SiteDir, path), text);
+        }
+
+        private static HttpContext NewContext(string ifModifiedSince)
+        {
+            HttpContext context = new HttpContext(new HttpRequest("Manifest.ashx", "http://localhost/AdminConsole/Manifest.ashx", ""), new HttpResponse(new StringWriter()));
+            if (ifModifiedSince != null)
+            {
+                NameValueCollection headers = context.Request.Headers;
+                typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(headers, false);
+                headers["If-Modified-Since"] = ifModifiedSince;
+            }
+            HttpContext.Current = context;
+            HttpContextUtils.SetHttpContextDataToCurrentThread(context);
+            return context;
+        }
+
+        [Fact]
+        public void Manifest_ListsTheFilesThatThePageAndItsFilesName_AndAnswers304WhenNotModified()
+        {
+            Write("default.aspx", "<link href=\"Css/site.css\" /><script src=\"Scripts/app.js\"></script><script src=\"Scripts/test/debug.js\"></script>");
+            Write("Css/site.css", "body { background: url(../Images/logo.png); }");
+            Write("Css/unused.css", "");
+            Write("Scripts/app.js", "");
+            Write("Scripts/test/debug.js", "");
+            Write("Images/logo.png", "");
+            Write("Images/other.png", "");
+
+            HttpContext context = NewContext(null);
+            new Manifest().ProcessRequest(context);
+
+            string manifest = context.Response.Output.ToString();
+            Assert.StartsWith("CACHE MANIFEST", manifest);
+            Assert.Equal("text/cache-manifest", context.Response.ContentType);
+            string[] listed = manifest.Split('\n').Select(l => l.Trim()).Where(l => !l.StartsWith("#") && l.Contains("/")).OrderBy(l => l).ToArray();
+            Assert.Equal(new[] { "Css/site.css", "Images/logo.png", "Scripts/app.js" }, listed);
+
+            context = NewContext(DateTime.Now.AddDays(1).ToUniversalTime().ToString("R"));
+            new Manifest().ProcessRequest(context);
+            Assert.Equal(304, context.Response.StatusCode);
+            Assert.Equal("", context.Response.Output.ToString());
+        }
+    }
+}
