@@ -37,7 +37,7 @@ namespace SelraNia.Tests
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
         }
 
-        private static HttpContext NewContext(string query = "")
+        internal static HttpContext NewContext(string query = "")
         {
             HttpContext.Current = new HttpContext(new HttpRequest("Default.aspx", "http://localhost/Default.aspx", query), new HttpResponse(new StringWriter()));
             HttpContextUtils.SetHttpContextDataToCurrentThread(null);
@@ -45,13 +45,12 @@ namespace SelraNia.Tests
         }
 
         /// <summary>
-        /// Sets a server setting in the appSettings that the current context reads, which are read-only.
+        /// Sets a value in a read-only collection: the appSettings that the current context reads, or request headers.
         /// </summary>
-        private static void SetServerSetting(string key, string value)
+        internal static void SetValue(NameValueCollection collection, string key, string value)
         {
-            NameValueCollection settings = ConfigurationManager.AppSettings;
-            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
-            settings[key] = value;
+            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(collection, false);
+            collection[key] = value;
         }
 
         [Fact]
@@ -123,8 +122,8 @@ namespace SelraNia.Tests
         public void SingleSignOn_PostsTheRequestToTheDestination_WithTheURLAsRelayState()
         {
             HttpContext context = NewContext("URL=%2FDispatcher%2F_default.aspx");
-            SetServerSetting("SamlDestination", "https://idp.example.com/saml/sso");
-            SetServerSetting("SamlIssuer", "urn:dashboard:tests");
+            SetValue(ConfigurationManager.AppSettings, "SamlDestination", "https://idp.example.com/saml/sso");
+            SetValue(ConfigurationManager.AppSettings, "SamlIssuer", "urn:dashboard:tests");
             AuthnRequest request = (AuthnRequest)typeof(SelraNia.Dashboard.Web.Default)
                 .GetMethod("BuildAuthenticationRequest", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
 

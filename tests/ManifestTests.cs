@@ -1,11 +1,9 @@
 using System;
-using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Web;
 using SelraNia.AdminConsole.Web;
-using SelraNia.Server.Utilities;
 using Xunit;
 
 namespace SelraNia.Tests
@@ -26,20 +24,6 @@ namespace SelraNia.Tests
             File.WriteAllText(Path.Combine(SiteDir, path), text);
         }
 
-        private static HttpContext NewContext(string ifModifiedSince)
-        {
-            HttpContext context = new HttpContext(new HttpRequest("Manifest.ashx", "http://localhost/AdminConsole/Manifest.ashx", ""), new HttpResponse(new StringWriter()));
-            if (ifModifiedSince != null)
-            {
-                NameValueCollection headers = context.Request.Headers;
-                typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(headers, false);
-                headers["If-Modified-Since"] = ifModifiedSince;
-            }
-            HttpContext.Current = context;
-            HttpContextUtils.SetHttpContextDataToCurrentThread(context);
-            return context;
-        }
-
         [Fact]
         public void Manifest_ListsTheFilesThatThePageAndItsFilesName_AndAnswers304WhenNotModified()
         {
@@ -51,7 +35,7 @@ namespace SelraNia.Tests
             Write("Images/logo.png", "");
             Write("Images/other.png", "");
 
-            HttpContext context = NewContext(null);
+            HttpContext context = LogicTests.NewContext();
             new Manifest().ProcessRequest(context);
 
             string manifest = context.Response.Output.ToString();
@@ -60,7 +44,8 @@ namespace SelraNia.Tests
             string[] listed = manifest.Split('\n').Select(l => l.Trim()).Where(l => !l.StartsWith("#") && l.Contains("/")).OrderBy(l => l).ToArray();
             Assert.Equal(new[] { "Css/site.css", "Images/logo.png", "Scripts/app.js" }, listed);
 
-            context = NewContext(DateTime.Now.AddDays(1).ToUniversalTime().ToString("R"));
+            context = LogicTests.NewContext();
+            LogicTests.SetValue(context.Request.Headers, "If-Modified-Since", DateTime.Now.AddDays(1).ToUniversalTime().ToString("R"));
             new Manifest().ProcessRequest(context);
             Assert.Equal(304, context.Response.StatusCode);
             Assert.Equal("", context.Response.Output.ToString());
