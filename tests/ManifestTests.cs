@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Web;
 using SelraNia.AdminConsole.Web;
 using Xunit;
@@ -49,6 +50,19 @@ namespace SelraNia.Tests
             new Manifest().ProcessRequest(context);
             Assert.Equal(304, context.Response.StatusCode);
             Assert.Equal("", context.Response.Output.ToString());
+
+            using (FileStream locked = new FileStream(Path.Combine(SiteDir, "Css/site.css"), FileMode.Open, FileAccess.Write, FileShare.None))
+            {
+                locked.WriteByte(32);
+                locked.Flush();
+                Thread.Sleep(2000);
+            }
+            new Manifest().ProcessRequest(LogicTests.NewContext());
+            Write("Css/site.css", "body { background: url(../Images/other.png); }");
+            Thread.Sleep(2000);
+            context = LogicTests.NewContext();
+            new Manifest().ProcessRequest(context);
+            Assert.Contains("Images/other.png", context.Response.Output.ToString());
         }
     }
 }

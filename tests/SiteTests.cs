@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Xml.Linq;
@@ -39,11 +40,11 @@ namespace SelraNia.Tests
             return response.Content.ReadAsStringAsync().Result;
         }
 
-        private static HttpResponseMessage SignIn(string samlResponse)
+        private static HttpResponseMessage SignIn(string samlResponse, string relayState = "/Dispatcher/_default.aspx")
         {
             return Client.PostAsync(SiteUrl + "/ConsumerService.aspx", new FormUrlEncodedContent(new Dictionary<string, string>
             {
-                { "SAMLResponse", samlResponse }, { "RelayState", "/Dispatcher/_default.aspx" }
+                { "SAMLResponse", samlResponse }, { "RelayState", relayState }
             })).Result;
         }
 
@@ -83,7 +84,7 @@ namespace SelraNia.Tests
             XElement settings = new XElement("appSettings",
                 new XElement("add", new XAttribute("key", "samlMemberOfAttributeName"), new XAttribute("value", "memberOf")),
                 new XElement("add", new XAttribute("key", "samlMemberOfConversion"), new XAttribute("value",
-                    "[Viewers,SecurityViewer][Analysts,SecurityAnalyst][Assets,AssetsAnalyst][Admins,Admin][Config,SelraNiaConfiguration][Guards,SystemGuard][Explorers,SystemExplorer]")),
+                    "[Analysts,SecurityAnalyst][Assets,AssetsAnalyst][Admins,Admin][Config,SelraNiaConfiguration][Guards,SystemGuard][Explorers,SystemExplorer]")),
                 new XElement("add", new XAttribute("key", "SamlcertificatePassword"), new XAttribute("value", "test")));
             if (withCertificate)
             {
@@ -142,8 +143,11 @@ namespace SelraNia.Tests
             string cookie = AuthCookie(response);
             Assert.NotNull(cookie);
 
-            Assert.Equal(HttpStatusCode.Found, SignIn(Saml.Response(email.ToUpperInvariant(), null)).StatusCode);
+            Assert.Equal("/", SignIn(Saml.Response(email.ToUpperInvariant(), null), "http://example.org/").Headers.Location.OriginalString);
             Assert.NotNull(StoredUser(email));
+            Assert.Equal("/UnAuthenticated.htm", SignIn(Saml.Response(email, null, signed: false)).Headers.Location.OriginalString);
+            string forged = Encoding.UTF8.GetString(Convert.FromBase64String(Saml.Response("x" + email, null)));
+            Assert.Equal("/UnAuthenticated.htm", SignIn(Convert.ToBase64String(Encoding.UTF8.GetBytes(forged.Replace("x" + email, email)))).Headers.Location.OriginalString);
 
             string negotiation = Body(Get("/signalr/negotiate", cookie));
             Assert.Contains("\"ConnectionId\":\"", negotiation);
@@ -154,7 +158,7 @@ namespace SelraNia.Tests
         [Fact]
         public void SignIn_WithAnEncryptedAssertion_DecryptsItWithTheCertificateOfTheSettings()
         {
-            X509Certificate2 certificate = new X509Certificate2(CertificatePath, "test");
+            X509Certificate2 certificate = Saml.Certificate;
             string email = NewEmail();
             SetServerSettings(false);
             long logLength = new FileInfo(LogFile).Length;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Web;
 using System.IO;
 using System.Text;
+using SelraNia.Common.Logging;
 using SelraNia.Server.Utilities;
 
 namespace SelraNia.AdminConsole.Web
@@ -13,6 +14,7 @@ namespace SelraNia.AdminConsole.Web
 
         private static string PhysicalApplicationPath = AppDomain.CurrentDomain.BaseDirectory;
         private static string ManifestTxt = null;
+        private static readonly object ManifestLock = new object();
 
         private string PagesHtml = "";
         private string CssAndJS = "";
@@ -30,9 +32,14 @@ namespace SelraNia.AdminConsole.Web
             var request = context.Request;
             var response = context.Response;
 
-            if (ManifestTxt == null)
+            string manifestTxt;
+            lock (ManifestLock)
             {
-                CreateManifestTxt();
+                if (ManifestTxt == null)
+                {
+                    CreateManifestTxt();
+                }
+                manifestTxt = ManifestTxt;
             }
 
             if (IsClientCached(LastDateChange))
@@ -44,7 +51,7 @@ namespace SelraNia.AdminConsole.Web
 
             response.Cache.SetETag("\"" + LastDateChange.ToString() + "\"");
             response.ContentType = "text/cache-manifest";
-            response.Write(ManifestTxt);
+            response.Write(manifestTxt);
         }
 
         private bool IsClientCached(DateTime contentModified)
@@ -170,9 +177,22 @@ namespace SelraNia.AdminConsole.Web
             if (watcher != null && IsinFolderList(folder))
             {
                 watcher.EnableRaisingEvents = false;
-                ManifestTxt = null;
-                CreateManifestTxt();
-                watcher.EnableRaisingEvents = true;
+                try
+                {
+                    lock (ManifestLock)
+                    {
+                        ManifestTxt = null;
+                        CreateManifestTxt();
+                    }
+                }
+                catch (IOException ex)
+                {
+                    Log.ServerLog.Error(ex);
+                }
+                finally
+                {
+                    watcher.EnableRaisingEvents = true;
+                }
             }
         }
 

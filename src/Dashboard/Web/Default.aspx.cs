@@ -83,6 +83,9 @@ namespace SelraNia.Dashboard.Web
             catch (LogicException ex)
             {
                 Log.ServerLog.Error(ex);
+                Response.Clear();
+                Response.Write(ex.Message);
+                Response.End();
             }
             catch (System.ComponentModel.LicenseException le)
             {

@@ -51,6 +51,7 @@ namespace SelraNia.Dashboard.WebNew
                     throw new ApplicationException("SAML response is not success");
                 }
                 Assertion samlAssertion = null;
+                bool isSigned = false, isValid = false;
                 if (samlResponseElement.GetAssertions().Count > 0)
                 {
                     Log.ServerLog.Debug("Found UnEncrypted Assertion");
@@ -58,7 +59,7 @@ namespace SelraNia.Dashboard.WebNew
                     samlAssertion = samlResponseElement.GetAssertions()[0];
                     try
                     {
-                        Log.ServerLog.Debug("samlAssertion.IsSigned(): " + samlAssertion.IsSigned());
+                        Log.ServerLog.Debug("samlAssertion.IsSigned(): " + (isSigned = samlAssertion.IsSigned()));
                     }
                     catch (Exception ex)
                     {
@@ -66,7 +67,7 @@ namespace SelraNia.Dashboard.WebNew
                     }
                     try
                     {
-                        Log.ServerLog.Debug("samlAssertion.Validate(): " + samlAssertion.Validate());
+                        Log.ServerLog.Debug("samlAssertion.Validate(): " + (isValid = samlAssertion.Validate()));
                     }
                     catch (Exception ex)
                     {
@@ -104,7 +105,7 @@ namespace SelraNia.Dashboard.WebNew
 
                         try
                         {
-                            Log.ServerLog.Debug("samlAssertion.IsSigned(): " + samlAssertion.IsSigned());
+                            Log.ServerLog.Debug("samlAssertion.IsSigned(): " + (isSigned = samlAssertion.IsSigned()));
                         }
                         catch (Exception ex)
                         {
@@ -112,7 +113,7 @@ namespace SelraNia.Dashboard.WebNew
                         }
                         try
                         {
-                            Log.ServerLog.Debug("samlAssertion.Validate(): " + samlAssertion.Validate());
+                            Log.ServerLog.Debug("samlAssertion.Validate(): " + (isValid = samlAssertion.Validate()));
                         }
                         catch (Exception ex)
                         {
@@ -123,9 +124,9 @@ namespace SelraNia.Dashboard.WebNew
 
                 string principalEmail = null;
                 string samlMemberOfValue = null;
-                if (samlAssertion == null)
+                if (samlAssertion == null || !isSigned || !isValid)
                 {
-                    Log.ServerLog.Error("samlAssertion is null");
+                    Log.ServerLog.Error("samlAssertion is null, unsigned or not valid");
                 }
                 else
                 {
@@ -161,6 +162,7 @@ namespace SelraNia.Dashboard.WebNew
                         {
                             string[] member_of_pairs = member_groups.Split('[');
                             Dictionary<string, string> md = new Dictionary<string, string>();
+                            string group;
                             foreach (string member_of_pair in member_of_pairs)
                             {
                                 if (!string.IsNullOrEmpty(member_of_pair.Trim()))
@@ -173,37 +175,37 @@ namespace SelraNia.Dashboard.WebNew
                                 }
                             }
 
-                            if (samlMemberOfValue.Split(',').Contains(md[UserRoleEnum.SecurityViewer.ToString()]))
+                            if (md.TryGetValue(UserRoleEnum.SecurityViewer.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
                             {
                                 member_of = UserRoleEnum.SecurityViewer;
                             }
                             else
-                                if (samlMemberOfValue.Split(',').Contains(md[UserRoleEnum.SecurityAnalyst.ToString()]))
+                                if (md.TryGetValue(UserRoleEnum.SecurityAnalyst.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
                             {
                                 member_of = UserRoleEnum.SecurityAnalyst;
                             }
                             else
-                                    if (samlMemberOfValue.Split(',').Contains(md[UserRoleEnum.AssetsAnalyst.ToString()]))
+                                    if (md.TryGetValue(UserRoleEnum.AssetsAnalyst.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
                             {
                                 member_of = UserRoleEnum.AssetsAnalyst;
                             }
                             else
-                                        if (samlMemberOfValue.Split(',').Contains(md[UserRoleEnum.Admin.ToString()]))
+                                        if (md.TryGetValue(UserRoleEnum.Admin.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
                             {
                                 member_of = UserRoleEnum.Admin;
                             }
                             else
-                                            if (samlMemberOfValue.Split(',').Contains(md[UserRoleEnum.SelraNiaConfiguration.ToString()]))
+                                            if (md.TryGetValue(UserRoleEnum.SelraNiaConfiguration.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
                             {
                                 member_of = UserRoleEnum.SelraNiaConfiguration;
                             }
                             else
-                                                if (samlMemberOfValue.Split(',').Contains(md[UserRoleEnum.SystemGuard.ToString()]))
+                                                if (md.TryGetValue(UserRoleEnum.SystemGuard.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
                             {
                                 member_of = UserRoleEnum.SystemGuard;
                             }
                             else
-                                                    if (samlMemberOfValue.Split(',').Contains(md[UserRoleEnum.SystemExplorer.ToString()]))
+                                                    if (md.TryGetValue(UserRoleEnum.SystemExplorer.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
                             {
                                 member_of = UserRoleEnum.SystemExplorer;
                             }
@@ -216,6 +218,11 @@ namespace SelraNia.Dashboard.WebNew
                 }
 
                 string returnUrl = samlResponse.RelayState;
+                Uri returnUri;
+                if (!Uri.TryCreate(Request.Url, returnUrl, out returnUri) || returnUri.Host != Request.Url.Host)
+                {
+                    returnUrl = "~/";
+                }
                 if (ps != null && ps.PrincipalID > 0)
                 {
                     SelraNia.Shared.Web.Common.Entities.User user = new SelraNia.Shared.Web.Common.Entities.User
@@ -228,7 +235,7 @@ namespace SelraNia.Dashboard.WebNew
                 }
                 else
                 {
-                    returnUrl = Path.Combine(Modal.GetServerSettings("WebUrlCustom", string.Empty), "UnAuthenticated.htm");
+                    returnUrl = VirtualPathUtility.AppendTrailingSlash(Modal.GetServerSettings("WebUrlCustom", string.Empty)) + "UnAuthenticated.htm";
                 }
 
                 HttpContext.Current.Response.Redirect(returnUrl, false);
@@ -237,6 +244,7 @@ namespace SelraNia.Dashboard.WebNew
             {
                 Log.ServerLog.Error(ex);
                 Trace.Write("ServiceProvider", "An Error occurred", ex);
+                HttpContext.Current.Response.Redirect("UnAuthenticated.htm", false);
             }
 
             Log.ServerLog.Debug("OnLoad End");
