@@ -13,7 +13,8 @@ namespace SelraNia.Tests
     /// </summary>
     public static class Saml
     {
-        public static readonly X509Certificate2 Certificate = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "saml.pfx"), "test");
+        public static readonly string CertificatePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "saml.pfx");
+        public static readonly X509Certificate2 Certificate = new X509Certificate2(CertificatePath, "test");
 
         public static string Response(string email, string memberOf, bool success = true, X509Certificate2 encryptFor = null, bool signed = true)
         {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Xml.Linq;
 using SelraNia.Server.Common.Resources;
@@ -21,7 +20,6 @@ namespace SelraNia.Tests
     public class SiteTests
     {
         private static readonly string SiteDir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../site/Dashboard"));
-        private static readonly string CertificatePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "saml.pfx");
         private static readonly string SiteUrl = "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("PORT") ?? "8080");
         private static readonly HttpClient Client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
 
@@ -88,7 +86,7 @@ namespace SelraNia.Tests
                 new XElement("add", new XAttribute("key", "SamlcertificatePassword"), new XAttribute("value", "test")));
             if (withCertificate)
             {
-                settings.Add(new XElement("add", new XAttribute("key", "SamlcertificateLocation"), new XAttribute("value", CertificatePath)));
+                settings.Add(new XElement("add", new XAttribute("key", "SamlcertificateLocation"), new XAttribute("value", Saml.CertificatePath)));
             }
             settings.Save(Path.Combine(SiteDir, "ServerSettings.config"));
             File.SetLastWriteTime(Path.Combine(SiteDir, "Web.config"), DateTime.Now);
@@ -158,15 +156,14 @@ namespace SelraNia.Tests
         [Fact]
         public void SignIn_WithAnEncryptedAssertion_DecryptsItWithTheCertificateOfTheSettings()
         {
-            X509Certificate2 certificate = Saml.Certificate;
             string email = NewEmail();
             SetServerSettings(false);
             long logLength = new FileInfo(LogFile).Length;
-            Assert.Equal("/UnAuthenticated.htm", SignIn(Saml.Response(email, "Admins", true, certificate)).Headers.Location.OriginalString);
+            Assert.Equal("/UnAuthenticated.htm", SignIn(Saml.Response(email, "Admins", true, Saml.Certificate)).Headers.Location.OriginalString);
             Assert.Contains("No location for the certificate", LogAfter(logLength));
 
             SetServerSettings(true);
-            HttpResponseMessage response = SignIn(Saml.Response(email, "Admins", true, certificate));
+            HttpResponseMessage response = SignIn(Saml.Response(email, "Admins", true, Saml.Certificate));
             Assert.Equal("/Dispatcher/_default.aspx", response.Headers.Location.OriginalString);
             Assert.NotNull(AuthCookie(response));
             Assert.Equal("Admin", (string)StoredUser(email).Element("Role"));
