@@ -100,7 +100,7 @@ namespace SelraNia.AdminConsole.Web
                     string path = GetPath(file);
                     var pathSplit = path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
                     string extension = Path.GetExtension(path).ToLower();
-                    if (pathSplit.Length >= 1 && includeFolders.Contains(pathSplit[0]) && !IsInExlude(path, extension))
+                    if (pathSplit.Length >= 1 && includeFolders.Contains(pathSplit[0]) && !IsInExclude(path, extension))
                     {
                         AddWatcher(file);
                         sb.AppendLine(path);
@@ -120,13 +120,13 @@ namespace SelraNia.AdminConsole.Web
             ManifestTxt =  sb.ToString();
         }
 
-        private bool IsInExlude(string str)
+        private bool IsInExclude(string str)
         {
             string extension = Path.GetExtension(str);
-            return IsInExlude(str, extension);
+            return IsInExclude(str, extension);
         }
 
-        private bool IsInExlude(string str, string ext)
+        private bool IsInExclude(string str, string ext)
         {
             bool result = excludeList.Any(str.Contains);
             if (!result)
@@ -174,7 +174,7 @@ namespace SelraNia.AdminConsole.Web
         {
             FileSystemWatcher watcher = sender as FileSystemWatcher;
             string folder = Path.GetDirectoryName(e.FullPath);
-            if (watcher != null && IsinFolderList(folder))
+            if (watcher != null && IsInFolderList(folder))
             {
                 watcher.EnableRaisingEvents = false;
                 try
@@ -196,7 +196,7 @@ namespace SelraNia.AdminConsole.Web
             }
         }
 
-        private bool IsinFolderList(string folder)
+        private bool IsInFolderList(string folder)
         {
             foreach (string item in includeFolders)
             {
