@@ -83,8 +83,7 @@ namespace SelraNia.Dashboard.WebNew
                     if (string.IsNullOrEmpty(encryptCertificatePath))
                     {
                         Log.ServerLog.Error("No location for the certificate");
-                        string redirectString = "UnAuthenticated.htm";
-                        HttpContext.Current.Response.Redirect(redirectString, false);
+                        HttpContext.Current.Response.Redirect("UnAuthenticated.htm", false);
 
                         return;
                     }
@@ -161,7 +160,7 @@ namespace SelraNia.Dashboard.WebNew
                         if (!string.IsNullOrEmpty(member_groups))
                         {
                             string[] member_of_pairs = member_groups.Split('[');
-                            Dictionary<string, string> md = new Dictionary<string, string>();
+                            Dictionary<string, string> roleGroups = new Dictionary<string, string>();
                             string group;
                             foreach (string member_of_pair in member_of_pairs)
                             {
@@ -170,42 +169,42 @@ namespace SelraNia.Dashboard.WebNew
                                     string[] pair = member_of_pair.Split(']')[0].Split(',');
                                     if (pair.Length > 1)
                                     {
-                                        md.Add(pair[1].Trim(), pair[0].Trim());
+                                        roleGroups.Add(pair[1].Trim(), pair[0].Trim());
                                     }
                                 }
                             }
 
-                            if (md.TryGetValue(UserRoleEnum.SecurityViewer.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
+                            if (roleGroups.TryGetValue(UserRoleEnum.SecurityViewer.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
                             {
                                 member_of = UserRoleEnum.SecurityViewer;
                             }
                             else
-                                if (md.TryGetValue(UserRoleEnum.SecurityAnalyst.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
+                                if (roleGroups.TryGetValue(UserRoleEnum.SecurityAnalyst.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
                             {
                                 member_of = UserRoleEnum.SecurityAnalyst;
                             }
                             else
-                                    if (md.TryGetValue(UserRoleEnum.AssetsAnalyst.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
+                                    if (roleGroups.TryGetValue(UserRoleEnum.AssetsAnalyst.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
                             {
                                 member_of = UserRoleEnum.AssetsAnalyst;
                             }
                             else
-                                        if (md.TryGetValue(UserRoleEnum.Admin.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
+                                        if (roleGroups.TryGetValue(UserRoleEnum.Admin.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
                             {
                                 member_of = UserRoleEnum.Admin;
                             }
                             else
-                                            if (md.TryGetValue(UserRoleEnum.SelraNiaConfiguration.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
+                                            if (roleGroups.TryGetValue(UserRoleEnum.SelraNiaConfiguration.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
                             {
                                 member_of = UserRoleEnum.SelraNiaConfiguration;
                             }
                             else
-                                                if (md.TryGetValue(UserRoleEnum.SystemGuard.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
+                                                if (roleGroups.TryGetValue(UserRoleEnum.SystemGuard.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
                             {
                                 member_of = UserRoleEnum.SystemGuard;
                             }
                             else
-                                                    if (md.TryGetValue(UserRoleEnum.SystemExplorer.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
+                                                    if (roleGroups.TryGetValue(UserRoleEnum.SystemExplorer.ToString(), out group) && samlMemberOfValue.Split(',').Contains(group))
                             {
                                 member_of = UserRoleEnum.SystemExplorer;
                             }
@@ -261,9 +260,9 @@ namespace SelraNia.Dashboard.WebNew
                 {
                     if (samlAssertion.AttributeStatements.Count > 0)
                     {
-                        foreach (AttributeStatement att_statment in samlAssertion.AttributeStatements)
+                        foreach (AttributeStatement attributeStatement in samlAssertion.AttributeStatements)
                         {
-                            foreach (ComponentPro.Saml2.Attribute attribute in att_statment.Attributes)
+                            foreach (ComponentPro.Saml2.Attribute attribute in attributeStatement.Attributes)
                             {
                                 string value = string.Empty;
                                 if (attribute.Values != null && attribute.Values.Count > 0)
@@ -319,38 +318,38 @@ namespace SelraNia.Dashboard.WebNew
             return databaseExplorerUser;
         }
 
-        private string perpareUserName(string userName)
+        private string prepareUserName(string userName)
         {
-            Log.ServerLog.Debug("perpareUserName start with userName: " + userName);
+            Log.ServerLog.Debug("prepareUserName start with userName: " + userName);
             string suffixesString = @"";
 
-            string perfixesString = @"Ξ";
+            string prefixesString = @"Ξ";
 
             string result = userName;
 
-            Log.ServerLog.Debug("perpareUserName looking for prefix");
-            foreach (var prefix in perfixesString)
+            Log.ServerLog.Debug("prepareUserName looking for prefix");
+            foreach (var prefix in prefixesString)
             {
                 string prefixStr = prefix.ToString().Trim();
                 if (!String.IsNullOrEmpty(prefixStr) && result.StartsWith(prefixStr))
                 {
                     result = result.Substring(prefixStr.Length);
-                    Log.ServerLog.Debug("perpareUserName prefix: " + prefixStr + " was found and removed. new userName: " + result);
+                    Log.ServerLog.Debug("prepareUserName prefix: " + prefixStr + " was found and removed. new userName: " + result);
                     break;
                 }
             }
-            Log.ServerLog.Debug("perpareUserName looking for sofix");
+            Log.ServerLog.Debug("prepareUserName looking for sofix");
             foreach (var suffix in suffixesString)
             {
                 string suffixStr = suffix.ToString().Trim();
                 if (!String.IsNullOrEmpty(suffixStr) && result.EndsWith(suffixStr))
                 {
                     result = result.Substring(0, result.Length - suffixStr.Length);
-                    Log.ServerLog.Debug("perpareUserName sofix: " + suffixStr + " was found and removed. new userName: " + result);
+                    Log.ServerLog.Debug("prepareUserName sofix: " + suffixStr + " was found and removed. new userName: " + result);
                     break;
                 }
             }
-            Log.ServerLog.Debug("perpareUserName end. return userName: " + result);
+            Log.ServerLog.Debug("prepareUserName end. return userName: " + result);
             return result;
         }
     }
