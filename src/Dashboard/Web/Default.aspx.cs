@@ -118,8 +118,6 @@ namespace SelraNia.Dashboard.Web
             request.ForceAuthn = false;
             request.NameIdPolicy = new NameIdPolicy(null, null, true);
 
-            var requestXml = request.GetXml().OuterXml;
-
             return request;
         }
     }

@@ -32,10 +32,10 @@ namespace SelraNia.Dashboard.WebNew.ExternalForms
                 Response.Cache.SetCacheability(HttpCacheability.NoCache);
                 StringsL.Text = Modal.GetStrings("en") + Environment.NewLine + Modal.GetStrings("he");
                 
-                long userID;
-                if (long.TryParse(formId, out userID) )
+                long externalFormID;
+                if (long.TryParse(formId, out externalFormID) )
                 {                   
-                    DataL.Text = DashboardModal.GetExternalFormsDataJSON(userID);
+                    DataL.Text = DashboardModal.GetExternalFormsDataJSON(externalFormID);
                 }
                 else
                 {
@@ -61,10 +61,6 @@ namespace SelraNia.Dashboard.WebNew.ExternalForms
             catch (Exception ex)
             {
                 Log.ServerLog.Error(ex);
-
-                Error error = new Error();
-                error.FullException = "";
-                error.ErrorMsg = Strings.GeneralError;
 
                 Response.Clear();
                 Response.Write(Strings.ExternalFormErrorMsg_Load);
